@@ -1,0 +1,31 @@
+using Brimero.Models;
+using Brimero.Models.Backend;
+using System;
+using System.Collections.Generic;
+using System.Web;
+using System.Web.Mvc;
+
+namespace Brimero.Controllers
+{
+    public class InstallController : Controller
+    {
+        public ActionResult Index(InstallModel installModel)
+        {
+            Settings settings = Settings.GetInstance();
+            DBController dbController = DBController.GetInstance(settings);
+
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var tonkens = new Dictionary<string, string> {
+                {"accessTokenInfo", installModel.AUTH_ID},
+                { "accessTokenExpireDate", (now + installModel.AUTH_EXPIRES - TimeSpan.FromMinutes(10).TotalSeconds).ToString()},
+                {"refreshTokenInfo", installModel.REFRESH_ID },
+                {"refreshTokenExpireDate", (now + TimeSpan.FromDays(28).TotalSeconds - TimeSpan.FromMinutes(10).TotalSeconds).ToString()}
+            };
+
+            dbController.SaveAccessTokenInfo(tonkens);
+            settings.SetAccessTokenInfo(tonkens);
+
+            return Redirect(settings.GetAppURL());
+        }
+    }
+}
