@@ -6,7 +6,7 @@ using Brimero.Models;
 using Brimero.Models.Backend;
 using Brimero.Src;
 using Brimero.Src.ExternalDB;
-using RanComConnector;
+using static Brimero.RanComConnector;
 
 namespace Brimero {
     /// <summary>

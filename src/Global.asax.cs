@@ -11,11 +11,13 @@ namespace Brimero
 {
     public class MvcApplication : HttpApplication
     {
-        private RanComConnector connector;
-        private DateTime nextRunTime;
-        private readonly object syncLock = new object();
-        private volatile bool stopping = false;
-        private Thread mainThread;
+        // Static: ASP.NET runs Application_End on another HttpApplication instance than the one
+        // that ran Application_Start.
+        private static RanComConnector connector;
+        private static DateTime nextRunTime;
+        private static readonly object syncLock = new object();
+        private static volatile bool stopping = false;
+        private static Thread mainThread;
 
         protected void Application_Start()
         {

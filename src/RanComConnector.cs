@@ -29,11 +29,11 @@ namespace Brimero
         private RanComController ranComCtrl;
 
         /// <summary>
-        /// Keyed by the called number after ChangePhoneByRules. FinishCall hides the card of the
-        /// user named here and then removes the entry, so each entry is used for at most one
-        /// finished call.
+        /// Keyed by the called number after ChangePhoneByRules and filled by HandlerController.
+        /// FinishCall hides the card of the user named here and then removes the entry, so each
+        /// entry is used for at most one finished call.
         /// </summary>
-        public Dictionary<string, TelephonyRequestModel> incomingCallsFromBitrix = new Dictionary<string, TelephonyRequestModel>();
+        public static Dictionary<string, HandlerModelData> incomingCallsFromBitrix = new Dictionary<string, HandlerModelData>();
 
         private readonly Settings settings = new Settings();
         private readonly HttpController http = new HttpController();

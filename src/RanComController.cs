@@ -21,10 +21,11 @@ namespace Brimero
         private static readonly object syncLock = new object();
 
         /// <summary>
-        /// The COM object is created by CLSID when the instance is constructed, so the RanCom
-        /// component must be registered on the machine or GetInstance throws.
+        /// The stand-in client is created when its assembly is in bin/; otherwise the COM object
+        /// is created by CLSID, so the RanCom component must be registered on the machine or
+        /// GetInstance throws.
         /// </summary>
-        private readonly ValriVia.RanCom ranCom = (ValriVia.RanCom)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("597FC297-FD13-4A86-9BD2-C43B97586738")));
+        private readonly ValriVia.RanCom ranCom = (ValriVia.RanCom)Activator.CreateInstance(Type.GetType("ValriVia.RanComStandIn, RanComStandIn") ?? Type.GetTypeFromCLSID(new Guid("597FC297-FD13-4A86-9BD2-C43B97586738")));
 
         private Settings settings;
         private string domainDaldaren;

@@ -150,6 +150,6 @@ namespace Brimero.Controllers
             }
         }
 
-        private Dictionary<string, HandlerModelData> incomingCallsFromBitrix = new Dictionary<string, HandlerModelData>();
+        private Dictionary<string, HandlerModelData> incomingCallsFromBitrix = RanComConnector.incomingCallsFromBitrix;
     }
 }

@@ -81,4 +81,22 @@ namespace ValriVia
 
     [TypeIdentifier("7469a0e3-66b4-4981-9af4-7be4b4c1a73f", "ValriVia._IRanComEvents_NewCall2EventHandler")]
     public delegate void _IRanComEvents_NewCall2EventHandler([In] int line_id, [In] int call_id);
+
+    /// <summary>
+    /// The exchange client: the calls the program makes on it, and the events of
+    /// _IRanComEvents_Event.
+    /// </summary>
+    public interface RanCom : _IRanComEvents_Event
+    {
+        void Connect(string server, string user, string password);
+        string[] GetLineNames();
+        int OpenLine(string name);
+        void CloseLine(int lineId);
+        void SetACDMode(int lineId, int time);
+        void SetACD(int lineId, bool on);
+        void Redirect(int callId, string phone);
+        void Dial2(int lineId, string phone);
+        CallInfo2 GetCallInfo2(int callId);
+        void Disconnect();
+    }
 }

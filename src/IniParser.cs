@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Brimero
+{
+    /// <summary>
+    /// Reads an INI file of [section] headers and key=value lines; text after the comment
+    /// delimiter is dropped, and section and key names ignore case.
+    /// </summary>
+    public class IniParser
+    {
+        private readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        public IniParser(string path, string commentDelimiter)
+        {
+            string section = "";
+            foreach (string rawLine in File.ReadAllLines(path))
+            {
+                string line = rawLine;
+                int comment = line.IndexOf(commentDelimiter, StringComparison.Ordinal);
+                if (comment >= 0)
+                {
+                    line = line.Substring(0, comment);
+                }
+                line = line.Trim();
+                if (line.StartsWith("[") && line.EndsWith("]"))
+                {
+                    section = line.Substring(1, line.Length - 2).Trim();
+                    continue;
+                }
+                int equals = line.IndexOf('=');
+                if (equals > 0)
+                {
+                    values[section + "\n" + line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
+                }
+            }
+        }
+
+        public string GetValue(string section, string key, string defaultValue)
+        {
+            string value;
+            return values.TryGetValue(section + "\n" + key, out value) ? value : defaultValue;
+        }
+
+        /// <summary>
+        /// true/false, yes/no, on/off and 1/0 are read; anything else gives the default.
+        /// </summary>
+        public bool GetBoolean(string section, string key, bool defaultValue)
+        {
+            switch (GetValue(section, key, "").ToLowerInvariant())
+            {
+                case "true": case "yes": case "on": case "1": return true;
+                case "false": case "no": case "off": case "0": return false;
+                default: return defaultValue;
+            }
+        }
+    }
+}
