@@ -613,13 +613,13 @@ namespace Brimero
         }
 
         /// <summary>
-        /// Calls that never got registered in the portal, or that have no line number, end here
-        /// with no request sent.
+        /// Calls that have no line number end here with no request sent. While the portal is down
+        /// the finish is queued; otherwise calls that never got registered in the portal end here
+        /// too.
         /// </summary>
         public void FinishCall(NewCallModel model)
         {
             if (model.LinePhone == 0) return; 
-            if (model.BitrixCallId == null) return;
 
             if (!Utils.IsConnected)
             {
@@ -627,7 +627,7 @@ namespace Brimero
             }
             else
             {
-            
+            if (model.BitrixCallId == null) return;
 
             var callIsInformationModel = new CallInformationModel
             {

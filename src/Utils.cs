@@ -22,6 +22,8 @@ namespace Brimero
 
         public static bool IsConnected = true;
 
+        private static Timer checkConnectTimer;
+
         //сериализует в json объект переданный в args
         public static string ToJson<T>(this T obj)
         {
@@ -81,16 +83,16 @@ namespace Brimero
         }
 
         /// <summary>
-        /// The timer is held only in a local, so it can be garbage-collected and stop firing. The
-        /// callback fires at once and then every intervalSeconds; runs can overlap if a request
-        /// takes longer than the interval.
+        /// The timer is held in a static field, so it keeps firing for as long as the application
+        /// runs. The callback fires at once and then every intervalSeconds; runs can overlap if a
+        /// request takes longer than the interval.
         /// </summary>
         public static void CheckIntervalConnect(string address, int intervalSeconds, Action callBack)
         {
             TimeSpan delay = TimeSpan.Zero;
             // интервал = intervalSeconds
             TimeSpan interval = TimeSpan.FromSeconds(intervalSeconds);
-            Timer timer = new Timer(async delegate {
+            checkConnectTimer = new Timer(async delegate {
                 try
                 {
                     int statusCode = await Utils.CheckConnectAsyncRequest(address);

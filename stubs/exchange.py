@@ -9,6 +9,7 @@ like the phones would, and tells the exchange's state:
   GET /state
   GET /ring?line=NAME&from=NUMBER[&to=NUMBER&ddi=NUMBER&ddiname=TEXT&co=N]
   GET /answer?call=ID   GET /hangup?call=ID   GET /dial?line=NAME&to=NUMBER
+  GET /setpassword?value=TEXT   (the password it takes from now on)
 Usage: exchange.py --lines 101,102,CO01 [--port 8092] [--control-port 8093]
                    [--user brimero --password ranc0m] [--prefix 9]
 """
@@ -101,6 +102,10 @@ class Exchange:
 
     def hangup(self, q):
         self.set_state(self.calls[int(q["call"])], "idle")
+        return {}
+
+    def setpassword(self, q):
+        self.password = q["value"]
         return {}
 
 

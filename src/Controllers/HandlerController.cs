@@ -78,7 +78,7 @@ namespace Brimero.Controllers
 
                 UserGetBitrix24Model userData = GetUserInformationByIdAsync(handlerModel);
                 if (userData.UF_PHONE_INNER == 0)
-                    throw new UserPhoneNotFoundInBitrix(handlerModel.data.PHONE_NUMBER);
+                    throw new UserPhoneNotFoundInBitrix(new TelephonyRequestModel { CALL_ID = handlerModel.data.CALL_ID, USER_ID = handlerModel.data.USER_ID, PHONE_NUMBER = handlerModel.data.PHONE_NUMBER });
 
 
                 //Берём желаемую очередь из списка открытых в программе
