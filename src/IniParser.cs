@@ -44,16 +44,13 @@ namespace Brimero
         }
 
         /// <summary>
-        /// true/false, yes/no, on/off and 1/0 are read; anything else gives the default.
+        /// true/false (any case) and 1/0 are read; anything else gives the default.
         /// </summary>
         public bool GetBoolean(string section, string key, bool defaultValue)
         {
-            switch (GetValue(section, key, "").ToLowerInvariant())
-            {
-                case "true": case "yes": case "on": case "1": return true;
-                case "false": case "no": case "off": case "0": return false;
-                default: return defaultValue;
-            }
+            string value = GetValue(section, key, "");
+            bool result;
+            return bool.TryParse(value, out result) ? result : value == "1" || (value != "0" && defaultValue);
         }
     }
 }
