@@ -88,6 +88,7 @@ namespace Brimero.Tests
         public static string WaitForLog(int mark, string text, int seconds = 20) =>
             WaitFor(() => Log().Substring(mark), log => log.Contains(text), "log line '" + text + "'", seconds);
 
+        /// <summary>Runs a statement on db.sqlite and returns the rows it reads, if any.</summary>
         public static List<Dictionary<string, string>> Db(string sql)
         {
             var rows = new List<Dictionary<string, string>>();

@@ -40,12 +40,19 @@ namespace Brimero.Tests
             Assert.DoesNotContain("CreateExternalBD", Log().Substring(mark));
         }
 
-        private static JToken Attached(string caller, string ringExtra)
+        /// <summary>A call rung, answered and hung up; returns its portal CALL_ID.</summary>
+        private static string AnsweredCall(string caller, string ringExtra)
         {
             string call = (string)Phone("ring", "line=" + ringExtra + "&from=" + caller)["callId"];
             string portalCall = (string)PortalCall(caller)["CALL_ID"];
             Phone("answer", "call=" + call);
             Phone("hangup", "call=" + call);
+            return portalCall;
+        }
+
+        private static JToken Attached(string caller, string ringExtra)
+        {
+            string portalCall = AnsweredCall(caller, ringExtra);
             return WaitFor(() => PortalState()["records"].LastOrDefault(r => (string)r["CALL_ID"] == portalCall), r => r != null, "the record of " + portalCall);
         }
 
@@ -109,11 +116,7 @@ namespace Brimero.Tests
             Assert.Equal(Query, Db("SELECT sqlQuery FROM record").Single()["sqlQuery"]);
             Assert.Contains(System.Net.WebUtility.HtmlEncode(Query), PostText("/Home/RefreshSQLQuery"));
 
-            using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(Root, "src", "db.sqlite")))
-            {
-                connection.Open();
-                new System.Data.SQLite.SQLiteCommand("UPDATE record SET sqlQuery = ''", connection).ExecuteNonQuery();
-            }
+            Db("UPDATE record SET sqlQuery = ''");
             RestartApp();
             Assert.Contains("SELECT FileName FROM Records WHERE IDC in", PostText("/Home/RefreshSQLQuery"));
             SqlQuery("SaveQuery");
@@ -130,11 +133,7 @@ namespace Brimero.Tests
                 Assert.Equal(File.ReadAllText(Path.Combine(Folder, "rec-101-0001.wav")), Content(record));
 
                 int mark = Log().Length;
-                string caller = NewNumber();
-                string call = (string)Phone("ring", "line=102&from=" + caller)["callId"];
-                string portalCall = (string)PortalCall(caller)["CALL_ID"];
-                Phone("answer", "call=" + call);
-                Phone("hangup", "call=" + call);
+                string portalCall = AnsweredCall(NewNumber(), "102");
                 WaitFor(() => Regex.Matches(Log().Substring(mark), "fileName пуст").Count, n => n == 10, "ten tries", 30);
                 Assert.DoesNotContain(PortalState()["records"], r => (string)r["CALL_ID"] == portalCall);
             }
