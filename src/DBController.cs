@@ -562,8 +562,8 @@ namespace Brimero {
         }
 
         /// <summary>
-        /// externalBD stays null until CheckConnection has created it. Calling this before then
-        /// throws NullReferenceException.
+        /// Uses the connection that the last CheckConnection made; the recording lookup calls
+        /// CheckConnection before each search, so settings saved on the page take effect at once.
         /// </summary>
         public String SearchRecordNameInExternalBD( NewCallModel newCallModel, ConnectedCallModel connectedCall, String externalLineName ) {
             return externalBD.SearchRecordName( newCallModel, connectedCall, externalLineName );

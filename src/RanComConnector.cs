@@ -550,9 +550,11 @@ namespace Brimero
         }
 
         /// <summary>
-        /// Replays queued rows in the order they are stored. A Finish row is sent only if its
-        /// Incoming or Outgoing row ran earlier in the same pass, because it needs the call id from
-        /// that registration.
+        /// Replays queued rows in the order they are stored. A call is registered once, from its
+        /// first Incoming or Outgoing row; later start rows of the same call are skipped. A Finish
+        /// row is sent only if its call was registered earlier in the same pass, because it needs
+        /// the call id from that registration. A row whose line no portal user has is logged and
+        /// dropped, as on the online path.
         /// </summary>
         public void SendNotSendedCallsToBitrix24()
         {
@@ -562,36 +564,46 @@ namespace Brimero
             {
                 Output.WriteLine($"sendNotSendedCallsToBitrix24: {call["model"]}");
                 var nModel = Newtonsoft.Json.JsonConvert.DeserializeObject<NewCallModel>(call["model"].ToString());
-                switch (
-                    (CallTypes)Enum.Parse(typeof(CallTypes),
-                        call["type"].ToString()))
+                try
                 {
-                    case CallTypes.Incoming:
-                        RegisterCallToBitrix24(ref nModel, 2);
-                        Output.WriteLine($"type: {call["type"]}");
-                        // Keyed by the PBX callId, so a start and a finish row for the same call
-                        // are linked across the queue.
-                        if (!notSended.ContainsKey(nModel.CallId)) notSended.Add(nModel.CallId, nModel);
-                        break;
-                    case CallTypes.Outgoing:
-                        RegisterCallToBitrix24(ref nModel, 1);
-                        Output.WriteLine($"type: {call["type"]}");
-                        if (!notSended.ContainsKey(nModel.CallId)) notSended.Add(nModel.CallId, nModel);
-                        break;
-                    case CallTypes.Finish:
-                        if (notSended.ContainsKey(nModel.CallId))
-                        {
-                            nModel.SetBitrixCallInformation(notSended[nModel.CallId].BitrixCallId, notSended[nModel.CallId].BitrixUserId);
-                            FinishCall(nModel);
+                    switch (
+                        (CallTypes)Enum.Parse(typeof(CallTypes),
+                            call["type"].ToString()))
+                    {
+                        case CallTypes.Incoming:
+                            if (notSended.ContainsKey(nModel.CallId)) break;
+                            RegisterCallToBitrix24(ref nModel, 2);
                             Output.WriteLine($"type: {call["type"]}");
-                        }
+                            // Keyed by the PBX callId, so a start and a finish row for the same call
+                            // are linked across the queue.
+                            if (!notSended.ContainsKey(nModel.CallId)) notSended.Add(nModel.CallId, nModel);
+                            break;
+                        case CallTypes.Outgoing:
+                            if (notSended.ContainsKey(nModel.CallId)) break;
+                            RegisterCallToBitrix24(ref nModel, 1);
+                            Output.WriteLine($"type: {call["type"]}");
+                            if (!notSended.ContainsKey(nModel.CallId)) notSended.Add(nModel.CallId, nModel);
+                            break;
+                        case CallTypes.Finish:
+                            if (notSended.ContainsKey(nModel.CallId))
+                            {
+                                nModel.SetBitrixCallInformation(notSended[nModel.CallId].BitrixCallId, notSended[nModel.CallId].BitrixUserId);
+                                FinishCall(nModel);
+                                Output.WriteLine($"type: {call["type"]}");
+                            }
 
-                        break;
+                            break;
+                    }
+                }
+                catch (UserNotFoundInBitrix ex)
+                {
+                    Output.WriteLine("Пользователь с телефоном " + ex.phoneInner + " не найден в Битрикс 24, нет возможности зарегистрировать звонок");
                 }
             }
 
-            // Every row read is deleted, including skipped Finish rows. An exception in the first
-            // loop stops before this, so the whole batch is kept for the next attempt.
+            // Every row read is deleted, including skipped and dropped rows. Any other exception
+            // in the first loop, such as a portal that is down, stops before this, so the whole
+            // batch is kept for the next attempt.
             foreach (var call in notSendedCalls)
             {
                 dbController.DeleteCallFromNotSendedCalls(call["id"].ToString());
@@ -793,9 +805,10 @@ namespace Brimero
                 do
                 {
                     // Waits a second before each try, so a recording gets up to 10 chances over
-                    // about 10 seconds to appear in the external database.
+                    // about 10 seconds to appear in the external database. Each try connects anew
+                    // with the recording settings saved on the settings page.
                     Thread.Sleep((int)TimeSpan.FromSeconds(1).TotalMilliseconds);
-                    if (dbController == null)
+                    if (dbController != null)
                     {
                         dbController.CheckConnection();
                     }

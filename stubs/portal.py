@@ -3,7 +3,7 @@
 
 It holds seed users (each with an access token), CRM contacts, leads and companies, and keeps
 state: bound events and placements, lead user fields, registered calls with the users they were
-shown to and hidden from, finish durations and attached records. Every REST call checks `auth`
+shown to and hidden from, finish durations, status codes and reasons, and attached records. Every REST call checks `auth`
 (or the Bearer header) against the tokens it issued; an unknown token gets 401.
   GET /          200, as the portal's front page
   GET /_state    the whole state as JSON, for runs and tests
@@ -100,6 +100,7 @@ class Portal:
         if method == "telephony.externalcall.finish":
             call = self.call(q)
             call["finished"], call["duration"] = True, int(q.get("DURATION", 0))
+            call.update(status_code=q.get("STATUS_CODE"), failed_reason=q.get("FAILED_REASON"))
             return {"CALL_ID": call["CALL_ID"], "DURATION": call["duration"]}
         if method == "telephony.externalcall.attachrecord":
             self.call(q)

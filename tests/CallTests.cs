@@ -83,13 +83,17 @@ namespace Brimero.Tests
         }
 
         [Fact]
-        public void ClickToCallByAUserWithoutAnInnerNumberIsLoggedAndNotDialled()
+        public void ClickToCallByAUserWithoutAnInnerNumberIsLoggedNotDialledAndFinished()
         {
             int mark = Log().Length;
             string number = NewNumber();
-            ClickToCall("3", number, "externalCall.none", "token-vera");
+            string portalCall = (string)PortalRest("telephony.externalcall.register.json", "USER_ID=3&TYPE=1&CRM_CREATE=0&PHONE_NUMBER=" + number, "token-vera")["result"]["CALL_ID"];
+            ClickToCall("3", number, portalCall, "token-vera");
             WaitForLog(mark, "У пользователя не указан телефон");
             Assert.DoesNotContain("9" + number, Dials());
+            JObject finished = Finished(portalCall);
+            Assert.Equal("VISTATUS503", (string)finished["status_code"]);
+            Assert.StartsWith("У пользователя не указан телефон", (string)finished["failed_reason"]);
         }
 
         [Fact]
@@ -193,9 +197,9 @@ namespace Brimero.Tests
         }
 
         [Fact]
-        public void CallsMadeWhileThePortalIsDownAreQueuedAndReplayed()
+        public void CallsMadeWhileThePortalIsDownAreQueuedAndReplayedOnce()
         {
-            string[] numbers = { "8" + NewNumber().Substring(1), "8" + NewNumber().Substring(1), NewNumber() };
+            string[] numbers = { "8" + NewNumber().Substring(1), "8" + NewNumber().Substring(1), NewNumber(), NewNumber(), NewNumber() };
             string started = Ring("101", numbers[2], "&to=199");
             PortalCall(numbers[2]);
             int mark = Log().Length;
@@ -208,20 +212,32 @@ namespace Brimero.Tests
                 string b = (string)Phone("dial", "line=101&to=9" + numbers[1])["callId"];
                 Phone("answer", "call=" + b);
                 Phone("hangup", "call=" + b);
+                string incoming = Ring("101", numbers[3]);
+                Phone("answer", "call=" + incoming);
+                Phone("hangup", "call=" + incoming);
+                Phone("hangup", "call=" + Ring("105", numbers[4]));
                 Phone("hangup", "call=" + a);
                 Phone("hangup", "call=" + started);
-                WaitFor(() => Db("SELECT type FROM NotSendedCalls ORDER BY id").Select(r => r["type"]).ToArray(), t => t.Length == 5, "five queued rows");
-                Assert.Equal(new[] { "2", "2", "3", "3", "3" }, Db("SELECT type FROM NotSendedCalls ORDER BY id").Select(r => r["type"]));
+                string[] queued = { "2", "2", "3", "1", "1", "3", "1", "3", "3", "3" };
+                WaitFor(() => Db("SELECT type FROM NotSendedCalls ORDER BY id").Select(r => r["type"]).ToArray(), t => t.Length == queued.Length, "the queued rows");
+                Assert.Equal(queued, Db("SELECT type FROM NotSendedCalls ORDER BY id").Select(r => r["type"]));
+                mark = Log().Length;
             }
             finally
             {
                 Process.Start(new ProcessStartInfo("bash", "-c 'python3 stubs/portal.py >>run/portal.log 2>&1 & echo $! >run/portal.pid'") { WorkingDirectory = Root, UseShellExecute = false }).WaitForExit();
             }
 
-            foreach (string number in numbers.Take(2))
+            foreach (string number in numbers.Take(2).Append(numbers[3]))
                 Finished((string)PortalCall(number)["CALL_ID"]);
             WaitFor(() => Db("SELECT id FROM NotSendedCalls").Count, n => n == 0, "the queue emptied");
-            Assert.DoesNotContain(PortalState()["calls"], c => (string)c["PHONE_NUMBER"] == numbers[2]);
+            WaitForLog(mark, "Пользователь с телефоном 105 не найден");
+            Assert.Single(PortalState()["calls"], c => (string)c["PHONE_NUMBER"] == numbers[3]);
+            Assert.DoesNotContain(PortalState()["calls"], c => (string)c["PHONE_NUMBER"] == numbers[2] || (string)c["PHONE_NUMBER"] == numbers[4]);
+
+            string after = NewNumber();
+            Phone("hangup", "call=" + Ring("101", after));
+            Finished((string)PortalCall(after)["CALL_ID"]);
         }
     }
 }

@@ -26,18 +26,14 @@ namespace Brimero.Tests
                 "RecordLineModel.index", "5", "RecordLineModel[5].DaldarenLineName", "CO01", "RecordLineModel[5].ExternalBDLineName", "rec-co01",
                 "RecordLineModel.index", "6", "RecordLineModel[6].DaldarenLineName", "CO02", "RecordLineModel[6].ExternalBDLineName", ""));
 
-        /// <summary>Recording switched on with the given database, then the application restarted.</summary>
-        private static void StartRecordingWith(string type, string connected)
+        /// <summary>Recording set up on the settings page as a user does it, with no restart.</summary>
+        private static void SetUpRecordingWith(string type)
         {
             CallSetup();
+            PostText("/Home/SaveNeedRecord", "NeedRecord", "true");
             Assert.True((bool)Record("SaveConnect", type)["Result"]);
             SaveRecordLines();
             Assert.True((bool)SqlQuery("SaveQuery")["Result"]);
-            PostText("/Home/SaveNeedRecord", "NeedRecord", "true");
-            int mark = Log().Length;
-            RestartApp();
-            WaitForLog(mark, connected);
-            Assert.DoesNotContain("CreateExternalBD", Log().Substring(mark));
         }
 
         /// <summary>A call rung, answered and hung up; returns its portal CALL_ID.</summary>
@@ -123,16 +119,21 @@ namespace Brimero.Tests
         }
 
         [Fact]
-        public void MySqlRecordingStartsWithTheApplicationAndIsAttachedByLineId()
+        public void MySqlRecordingSwitchedToOnThePageIsAttachedByLineId()
         {
-            StartRecordingWith("2", "MySQL connection successful");
+            SetUpRecordingWith("3");
             try
             {
+                Attached(NewNumber(), "101");
+                Assert.True((bool)Record("SaveConnect", "2")["Result"]);
+                int mark = Log().Length;
                 JToken record = Attached(NewNumber(), "101");
                 Assert.Equal("rec-101-0001.wav", (string)record["FILENAME"]);
                 Assert.Equal(File.ReadAllText(Path.Combine(Folder, "rec-101-0001.wav")), Content(record));
+                Assert.Contains("MySQL connection successful", Log().Substring(mark));
+                Assert.DoesNotContain("PostgreSQL connection successful", Log().Substring(mark));
 
-                int mark = Log().Length;
+                mark = Log().Length;
                 string portalCall = AnsweredCall(NewNumber(), "102");
                 WaitFor(() => Regex.Matches(Log().Substring(mark), "fileName пуст").Count, n => n == 10, "ten tries", 30);
                 Assert.DoesNotContain(PortalState()["records"], r => (string)r["CALL_ID"] == portalCall);
@@ -144,14 +145,16 @@ namespace Brimero.Tests
         }
 
         [Fact]
-        public void PostgreSqlRecordingStartsWithTheApplicationAndIsAttachedByTrunk()
+        public void PostgreSqlRecordingSetUpOnThePageIsAttachedByTrunk()
         {
-            StartRecordingWith("3", "PostgreSQL connection successful");
+            SetUpRecordingWith("3");
             try
             {
+                int mark = Log().Length;
                 JToken record = Attached(NewNumber(), "101&co=1");
                 Assert.Equal("rec-co01-0001.wav", (string)record["FILENAME"]);
                 Assert.Equal(File.ReadAllText(Path.Combine(Folder, "rec-co01-0001.wav")), Content(record));
+                Assert.Contains("PostgreSQL connection successful", Log().Substring(mark));
             }
             finally
             {

@@ -37,14 +37,15 @@ namespace Brimero.Controllers
                         Output.WriteLine("У пользователя не указан телефон в Битрикс 24 с которого мы могли бы совершить звонок на номер " + e.model.PHONE_NUMBER);
                         Dictionary<string, string> param = new Dictionary<string, string>()
                         {
-                            {"USERID",e.model.USER_ID.ToString() },
-                            {"USERPHONEINNER",e.model.PHONE_NUMBER },
-                            {"CALLID",e.model.CALL_ID },
-                            {"FAILEDREASON",$"У пользователя не указан телефон в Битрикс 24 с которого мы могли бы совершить звонок"},
-                            {"STATUSCODE","VISTATUS503"}
+                            {"USER_ID",e.model.USER_ID.ToString() },
+                            {"USER_PHONE_INNER",e.model.PHONE_NUMBER },
+                            {"CALL_ID",e.model.CALL_ID },
+                            {"FAILED_REASON",$"У пользователя не указан телефон в Битрикс 24 с которого мы могли бы совершить звонок"},
+                            {"STATUS_CODE","VISTATUS503"},
+                            {"auth", Utils.GetAccessTokenInfo(settings)}
                         };
 
-                        string urlFinish = Utils.GetStringUrl(settings.GetDomainBitrix24(), "telephony.externalcall.finish.json?{0}", param);
+                        string urlFinish = Utils.GetStringUrl(settings.GetDomainBitrix24(), "telephony.externalcall.finish.json", param);
                         Utils.GetStringFromUrl(urlFinish);
                     }
                     catch (UserNotFoundInBitrix e)
