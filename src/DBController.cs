@@ -562,8 +562,8 @@ namespace Brimero {
         }
 
         /// <summary>
-        /// Uses the connection that the last CheckConnection made; the recording lookup calls
-        /// CheckConnection before each search, so settings saved on the page take effect at once.
+        /// Uses the connection that the last CheckConnection made; the recording lookup of each
+        /// finished call calls CheckConnection before its first search, so settings saved on the page take effect at once.
         /// </summary>
         public String SearchRecordNameInExternalBD( NewCallModel newCallModel, ConnectedCallModel connectedCall, String externalLineName ) {
             return externalBD.SearchRecordName( newCallModel, connectedCall, externalLineName );

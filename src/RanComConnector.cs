@@ -576,13 +576,13 @@ namespace Brimero
                             Output.WriteLine($"type: {call["type"]}");
                             // Keyed by the PBX callId, so a start and a finish row for the same call
                             // are linked across the queue.
-                            if (!notSended.ContainsKey(nModel.CallId)) notSended.Add(nModel.CallId, nModel);
+                            notSended.Add(nModel.CallId, nModel);
                             break;
                         case CallTypes.Outgoing:
                             if (notSended.ContainsKey(nModel.CallId)) break;
                             RegisterCallToBitrix24(ref nModel, 1);
                             Output.WriteLine($"type: {call["type"]}");
-                            if (!notSended.ContainsKey(nModel.CallId)) notSended.Add(nModel.CallId, nModel);
+                            notSended.Add(nModel.CallId, nModel);
                             break;
                         case CallTypes.Finish:
                             if (notSended.ContainsKey(nModel.CallId))
@@ -805,10 +805,10 @@ namespace Brimero
                 do
                 {
                     // Waits a second before each try, so a recording gets up to 10 chances over
-                    // about 10 seconds to appear in the external database. Each try connects anew
-                    // with the recording settings saved on the settings page.
+                    // about 10 seconds to appear in the external database. The first try connects
+                    // anew with the recording settings saved on the settings page.
                     Thread.Sleep((int)TimeSpan.FromSeconds(1).TotalMilliseconds);
-                    if (dbController != null)
+                    if (countCheck == 0)
                     {
                         dbController.CheckConnection();
                     }

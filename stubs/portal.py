@@ -3,8 +3,9 @@
 
 It holds seed users (each with an access token), CRM contacts, leads and companies, and keeps
 state: bound events and placements, lead user fields, registered calls with the users they were
-shown to and hidden from, finish durations, status codes and reasons, and attached records. Every REST call checks `auth`
-(or the Bearer header) against the tokens it issued; an unknown token gets 401.
+shown to and hidden from, finish durations, status codes and reasons, and attached records. Every
+REST call checks `auth` (or the Bearer header) against the tokens it issued; an unknown token gets
+401.
   GET /          200, as the portal's front page
   GET /_state    the whole state as JSON, for runs and tests
 Usage: portal.py [--port 8091]
