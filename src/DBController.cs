@@ -39,8 +39,9 @@ namespace Brimero {
             if ( instance == null ) {
                 lock ( syncLock ) {
                     if ( instance == null ) {
-                        instance = new DBController();
-                        instance.Init( settings );
+                        DBController created = new DBController();
+                        created.Init( settings );
+                        instance = created;
                     }
                 }
             }

@@ -51,7 +51,9 @@ namespace Brimero
                 // collide.
                 lock (syncLock)
                 {
-                    // Append mode creates a missing file but not a missing logs folder.
+                    // Append mode creates a missing file but not a missing logs folder; the first
+                    // use of the singleton creates that folder.
+                    _ = OutputSingleton;
                     StreamWriter SW = new StreamWriter(logFolder, true) { AutoFlush = true };
                     SW.WriteLine(str);
                     SW.Close();
@@ -69,17 +71,17 @@ namespace Brimero
 
         private void EnsureLogDirectoryExists()
         {
-            // A relative "logs" resolves against the process's current directory, not the site
-            // folder.
-            if (!Directory.Exists(LogDirPath))
+            // The folder under the site folder, where WriteLine and Rrr write.
+            string logDirPath = Path.Combine(Path.GetDirectoryName(HttpRuntime.AppDomainAppPath), LogDirPath);
+            if (!Directory.Exists(logDirPath))
             {
                 try
                 {
-                    Directory.CreateDirectory(LogDirPath);
+                    Directory.CreateDirectory(logDirPath);
                 }
                 catch (UnauthorizedAccessException e)
                 {
-                    throw new ApplicationException("Access denied. Could not create log directory using path: " + LogDirPath + ".", e);
+                    throw new ApplicationException("Access denied. Could not create log directory using path: " + logDirPath + ".", e);
                 }
             }
         }
@@ -94,9 +96,14 @@ namespace Brimero
             string logFolder = string.Format("{0}\\logs\\{1:yyyy-MM-dd}.txt", binFolder, DateTime.Now); // полный путь к файлу лога
             try
             {
-                StreamWriter SW = new StreamWriter(logFolder, true) { AutoFlush = true };
-                SW.WriteLine(str);
-                SW.Close();
+                // The same lock as WriteLine, so writes to the daily file take turns.
+                lock (syncLock)
+                {
+                    _ = OutputSingleton;
+                    StreamWriter SW = new StreamWriter(logFolder, true) { AutoFlush = true };
+                    SW.WriteLine(str);
+                    SW.Close();
+                }
             }
             catch (UnauthorizedAccessException e)
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using System.Web;
 using Brimero.Models;
@@ -82,9 +83,8 @@ namespace Brimero
                 // throw.
                 if (string.IsNullOrWhiteSpace (rule.Min))continue;
                 var min = int.Parse(rule.Min);
-                // Substring throws when the phone is shorter than rule.Start, so Min has to be at
-                // least the prefix length.
-                if (phone.Length >= min && phone.Substring(0, rule.Start.Length) == rule.Start)
+                // A phone shorter than rule.Start does not start with it, whatever Min is.
+                if (phone.Length >= min && phone.StartsWith(rule.Start, StringComparison.Ordinal))
                 {
                     phone = rule.Replace + phone.Remove(0, rule.Start.Length);
                     if (rule.ExternalLine)
@@ -147,9 +147,10 @@ namespace Brimero
             }
             catch (Exception ex)
             {
-                // An HttpException marks the portal as unreachable, so later calls are queued to
-                // the local database until FinishCall sets the flag back.
-                if (ex is HttpException) Utils.IsConnected = false;  
+                // A request that got no answer (an HttpRequestException with an inner exception; an
+                // error status has none) marks the portal as unreachable, so later calls are queued
+                // to the local database until FinishCall sets the flag back.
+                if (ex is HttpRequestException && ex.InnerException != null) Utils.IsConnected = false;  
                 Output.WriteLine(ex.Message+":"+ex.StackTrace);
             }
         }
@@ -184,7 +185,7 @@ namespace Brimero
             }
             catch (Exception ex)
             {
-                if (ex is HttpException) Utils.IsConnected = false;
+                if (ex is HttpRequestException && ex.InnerException != null) Utils.IsConnected = false;
                 Output.WriteLine(ex.Message+":"+ex.StackTrace);
             }
         }
@@ -246,7 +247,7 @@ namespace Brimero
             }
             catch (Exception ex)
             {
-                if (ex is HttpException) Utils.IsConnected = false;
+                if (ex is HttpRequestException && ex.InnerException != null) Utils.IsConnected = false;
                 Output.WriteLine($"{DateTime.Now}: ${ex.Message}:" +
                                  ex.StackTrace);
             }
@@ -376,12 +377,12 @@ namespace Brimero
                 model.SetBitrixCallInformation(response, registerCallId);
                 return response;
             }
-            catch (HttpException e)
+            catch (HttpRequestException e) when (e.InnerException != null)
             {
                 Utils.IsConnected = false;
                 Output.WriteLine("HttpException RegisterCallToBitrix24: " + e.Message);
-                // The HttpException is rethrown as a plain Exception, so callers only see the
-                // status through Utils.IsConnected.
+                // The HttpRequestException is rethrown as a plain Exception, so callers only see
+                // the status through Utils.IsConnected.
                 throw new Exception(e.Message);
 
             }
@@ -449,7 +450,7 @@ namespace Brimero
                 string strUrl = Utils.GetStringUrl(settings.GetDomainBitrix24(), "telephony.externalcall.show.json", "CALL_ID=" + CALL_ID + "&USER_ID=" + userToShowCard + "&auth=" + Utils.GetAccessTokenInfo(settings));
                 show = Utils.GetStringFromUrl(strUrl);
             }
-            catch (HttpException e)
+            catch (HttpRequestException e) when (e.InnerException != null)
             {
                 Utils.IsConnected = false;
                 Output.WriteLine("HttpException showCardInBitrix: " + e.Message);
@@ -500,20 +501,21 @@ namespace Brimero
             {
                 var user = GetUserInformationByPhoneAsync(model.LinePhone);
                 // A number already redirected from the portal reuses that call instead of
-                // registering a new one.
-                if (!registeredCalls.ContainsKey(model.CallerId) && !incomingCallsFromBitrix.ContainsKey(model.CalledId))
+                // registering a new one. Its key is rewritten as in HandlerController and FinishCall.
+                var calledId = ChangePhoneByRules(model.CalledId);
+                if (!registeredCalls.ContainsKey(model.CallerId) && !incomingCallsFromBitrix.ContainsKey(calledId))
                 {
                     RegisterCallToBitrix24(ref model, 2);
                     ShowCardInBitrix(registeredCalls[model.CallerId].CALL_ID, user.ID.ToString());
                 }
-                else if (incomingCallsFromBitrix.ContainsKey(model.CalledId))
+                else if (incomingCallsFromBitrix.ContainsKey(calledId))
                 {
                     TelephonyExternalCallRegisterResponseModel response = new TelephonyExternalCallRegisterResponseModel
                     {
-                        CALL_ID = registeredCalls[model.CalledId].CALL_ID.ToString()
+                        CALL_ID = incomingCallsFromBitrix[calledId].CALL_ID
                     };
                     model.SetBitrixCallInformation(response, user.ID.ToString());
-                    ShowCardInBitrix(registeredCalls[model.CalledId].CALL_ID, user.ID.ToString());
+                    ShowCardInBitrix(response.CALL_ID, user.ID.ToString());
                 }
                 else
                 {
@@ -550,15 +552,22 @@ namespace Brimero
         }
 
         /// <summary>
+        /// Calls that the replay registered, by PBX callId. It outlives a pass that stops on an
+        /// error, so the rows that pass keeps are not registered again, and it is cleared after a
+        /// pass that went through.
+        /// </summary>
+        private readonly Dictionary<int, NewCallModel> notSended = new Dictionary<int, NewCallModel>();
+
+        /// <summary>
         /// Replays queued rows in the order they are stored. A call is registered once, from its
         /// first Incoming or Outgoing row; later start rows of the same call are skipped. A Finish
-        /// row is sent only if its call was registered earlier in the same pass, because it needs
-        /// the call id from that registration. A row whose line no portal user has is logged and
-        /// dropped, as on the online path.
+        /// row takes the call id from the replay's registration of its call, or else from the
+        /// registration made before the portal went down, which the row holds; a Finish row with
+        /// neither is skipped. A row whose line no portal user has is logged and dropped, as on
+        /// the online path.
         /// </summary>
         public void SendNotSendedCallsToBitrix24()
         {
-            var notSended = new Dictionary<int, NewCallModel>();
             var notSendedCalls = dbController.GetNotSendedCalls();
             foreach (var call in notSendedCalls)
             {
@@ -591,6 +600,11 @@ namespace Brimero
                                 FinishCall(nModel);
                                 Output.WriteLine($"type: {call["type"]}");
                             }
+                            else if (nModel.BitrixCallId != null)
+                            {
+                                FinishCall(nModel);
+                                Output.WriteLine($"type: {call["type"]}");
+                            }
 
                             break;
                     }
@@ -603,7 +617,7 @@ namespace Brimero
 
             // Every row read is deleted, including skipped and dropped rows. Any other exception
             // in the first loop, such as a portal that is down, stops before this, so the whole
-            // batch is kept for the next attempt.
+            // batch is kept for the next attempt, which skips the calls already in notSended.
             foreach (var call in notSendedCalls)
             {
                 dbController.DeleteCallFromNotSendedCalls(call["id"].ToString());
@@ -636,6 +650,9 @@ namespace Brimero
             if (!Utils.IsConnected)
             {
                 SaveFinishToDb(model);
+                // The queued call leaves newCalls as a finished one does, so it does not count as
+                // a parallel leg of the next call on its number.
+                ranComCtrl.DeleteNewCall(model);
             }
             else
             {
@@ -664,8 +681,9 @@ namespace Brimero
                 );
             dataToServer.Add("auth", Utils.GetAccessTokenInfo(settings));
             // Finish is sent only when this is the last entry for the called number, so parallel
-            // legs of one call end it once. The hide request further down runs for every leg.
-            if (ranComCtrl.newCalls.ContainsKey(model.CalledId) && ranComCtrl.newCalls[model.CalledId].Count == 1)
+            // legs of one call end it once; a replayed call has no entry left. The hide request
+            // further down runs for every leg.
+            if (!ranComCtrl.newCalls.ContainsKey(model.CalledId) || ranComCtrl.newCalls[model.CalledId].Count == 1)
             {
                     Output.WriteLine($"FinishCall {model.LinePhone} callid: {model.CallId} = {Utils.ToJson(model)} \n{Utils.ToJson(dataToServer.Where(p => p.Key != "auth").ToDictionary(p => p.Key, p => p.Value))} ");
                     var registerResponse = Utils.GetStringUrl(settings.GetDomainBitrix24(), "telephony.externalcall.finish.json", dataToServer);
@@ -719,7 +737,7 @@ namespace Brimero
                     incomingCallsFromBitrix.Remove(calledId);
                 }
                 // A finished call that went through proves the portal is reachable again. This
-                // clears the offline state set by any HttpException.
+                // clears the offline state set by any request that got no answer.
                 Utils.IsConnected = true;
 
             }
@@ -756,7 +774,8 @@ namespace Brimero
         }
 
         /// <summary>
-        /// Any failure, including network errors, is reported as UserPhoneNotFoundInBitrix, which
+        /// A request that got no answer is passed on as it is, so the event handlers mark the
+        /// portal as unreachable; any other failure is reported as UserPhoneNotFoundInBitrix, which
         /// the event handlers log as a missing user.
         /// </summary>
         public UserGetBitrix24Model GetUserInformationByPhoneAsync(ulong phone)
@@ -771,7 +790,7 @@ namespace Brimero
 
                 return Utils.GetDataFromUrl(settings.GetDomainBitrix24(), "user.get.json", search);
 			}
-			catch
+			catch (Exception ex) when (!(ex is HttpRequestException && ex.InnerException != null))
 			{
 				throw new UserPhoneNotFoundInBitrix($"{phone}");
 			}

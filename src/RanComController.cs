@@ -82,10 +82,12 @@ namespace Brimero
                 {
                     if (instance == null)
                     {
-                        instance = new RanComController();
                         // Settings are read only on the first call; later calls return the
-                        // existing instance and ignore the argument.
-                        instance.InitRanCom(settings);
+                        // existing instance and ignore the argument. It is published only after
+                        // InitRanCom, so other threads wait on the lock until it is ready.
+                        RanComController created = new RanComController();
+                        created.InitRanCom(settings);
+                        instance = created;
                     }
                 }
             }
@@ -113,10 +115,9 @@ namespace Brimero
                 try
                 {
                     ConnectToDaldarenServer();
-                    // Set before GetLines, so a GetLines failure still counts as a retry but
-                    // leaves the flag true and ends the loop.
-                    isSuccessConnect = true;
+                    // Set after GetLines, so a GetLines failure is retried like a failed connect.
                     GetLines();
+                    isSuccessConnect = true;
                 }
                 catch (Exception ex)
                 {
@@ -139,8 +140,8 @@ namespace Brimero
                         try
                         {
                             ConnectToDaldarenServer();
-                            isSuccessConnect = true;
                             GetLines();
+                            isSuccessConnect = true;
                         }
                         catch (Exception ex)
                         {
@@ -279,16 +280,17 @@ namespace Brimero
         }
 
         /// <summary>
-        /// Returns -1 on any failure. If ranCom.OpenLine succeeds but the phone is not a number or
-        /// the id is already present, -1 is returned and the line stays open on the server without
-        /// being tracked.
+        /// Returns -1 on any failure. The phone is parsed before the line is opened, so a phone
+        /// that is not a number leaves no line open on the server. An id that is already present
+        /// gives -1 too; that line is tracked already.
         /// </summary>
         public int OpenLine(string key, string phone)
         {
             try
             {
+                ulong number = ulong.Parse(phone);
                 int lineId = ranCom.OpenLine(key);
-                openedLines.Add(lineId, ulong.Parse(phone));
+                openedLines.Add(lineId, number);
                 Output.WriteLine(string.Format("opened line [{0}:{1}], id:{2}", key, phone, lineId));
                 return lineId;
             }

@@ -34,9 +34,9 @@ namespace Brimero
         {
             JObject Bitrix_Request = JObject.Parse(content);
             var Bitrix_Request_Model = Bitrix_Request["data"].ToObject<TelephonyRequestModel>();
-            // Keeps only the first run of digits, e.g. "+7 (495) 123" becomes "7"; a number with
-            // no digits becomes an empty string.
-            Bitrix_Request_Model.PHONE_NUMBER = Regex.Match(Bitrix_Request_Model.PHONE_NUMBER, @"\d+").Value;
+            // Keeps every digit, e.g. "+7 (495) 123" becomes "7495123"; a number with no digits
+            // becomes an empty string.
+            Bitrix_Request_Model.PHONE_NUMBER = Regex.Replace(Bitrix_Request_Model.PHONE_NUMBER, @"\D", "");
             return Bitrix_Request_Model;
         }
 
@@ -141,11 +141,12 @@ namespace Brimero
         {
             try
             {
-                // This changes the default header on the shared HttpClient, so it affects every
-                // later request and can race with concurrent posts.
-                Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+                // The header goes on this request only, not on the shared HttpClient, so no later
+                // request carries the token.
                 var content = new StringContent(JsonConvert.SerializeObject(values), Encoding.UTF8, "application/json");
-                var responsePostTask = Client.PostAsync(url, content);
+                var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+                var responsePostTask = Client.SendAsync(request);
                 responsePostTask.Wait();
                 var responsePos = responsePostTask.Result;
                 // Non-success status codes are only logged; they do not throw.

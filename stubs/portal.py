@@ -8,10 +8,13 @@ REST call checks `auth` (or the Bearer header) against the tokens it issued; an 
 401.
   GET /          200, as the portal's front page
   GET /_state    the whole state as JSON, for runs and tests
+SIGUSR1 takes it off the network and back, keeping its state: while off, every connection is closed
+unanswered, as when the portal can't be reached.
 Usage: portal.py [--port 8091]
 """
 import argparse
 import json
+import signal
 import threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qsl, urlparse
@@ -21,6 +24,7 @@ USERS = [
     {"ID": "2", "NAME": "Boris", "LAST_NAME": "Sales", "UF_PHONE_INNER": "102", "ADMIN": False, "TOKEN": "token-boris"},
     {"ID": "3", "NAME": "Vera", "LAST_NAME": "Nophone", "UF_PHONE_INNER": "", "ADMIN": False, "TOKEN": "token-vera"},
     {"ID": "4", "NAME": "Gleb", "LAST_NAME": "Manager", "UF_PHONE_INNER": "104", "ADMIN": False, "TOKEN": "token-gleb"},
+    {"ID": "5", "NAME": "Dina", "LAST_NAME": "Nofield", "ADMIN": False, "TOKEN": "token-dina"},
 ]
 USER_FIELDS = ["EMAIL", "SECOND_NAME", "PERSONAL_GENDER", "PERSONAL_PROFESSION", "PERSONAL_WWW",
                "PERSONAL_BIRTHDAY", "PERSONAL_PHOTO", "PERSONAL_ICQ", "PERSONAL_PHONE", "PERSONAL_FAX",
@@ -38,6 +42,7 @@ CRM = {
 class Portal:
     def __init__(self):
         self.lock = threading.Lock()
+        self.down = False
         self.events, self.placements, self.userfields = [], [], []
         self.calls, self.records = {}, []
         self.crm = {kind: [dict(r) for r in rows] for kind, rows in CRM.items()}
@@ -139,6 +144,10 @@ class Portal:
 
 
 class Handler(BaseHTTPRequestHandler):
+    def handle(self):
+        if not self.server.portal.down:
+            super().handle()
+
     def reply(self, code, body):
         data = json.dumps(body, separators=(",", ":")).encode()
         self.send_response(code)
@@ -193,6 +202,7 @@ def main():
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     server.daemon_threads = True
     server.portal = Portal()
+    signal.signal(signal.SIGUSR1, lambda *_: setattr(server.portal, "down", not server.portal.down))
     server.serve_forever()
 
 

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -24,6 +25,15 @@ namespace Brimero.Tests
 
         private static void ClickToCall(string userId, string number, string callId, string token = AdminToken) =>
             Post("/handler", "event", "ONEXTERNALCALLSTART", "data[PHONE_NUMBER]", number, "data[USER_ID]", userId, "data[CALL_ID]", callId, "auth[access_token]", token);
+
+        private static string[] Queued() => Db("SELECT type FROM NotSendedCalls ORDER BY id").Select(r => r["type"]).ToArray();
+
+        /// <summary>Takes the portal stand-in off the network, or back, keeping its state, and waits until it is so.</summary>
+        private static void PortalReachable(bool reachable)
+        {
+            Process.Start("kill", "-USR1 " + File.ReadAllText(Path.Combine(Root, "run", "portal.pid")).Trim()).WaitForExit();
+            WaitFor(() => { try { return PortalState() != null; } catch (AggregateException) { return false; } }, up => up == reachable, "the portal " + (reachable ? "back" : "gone"));
+        }
 
         [Fact]
         public void IncomingCallIsRegisteredShownFinishedAndHidden()
@@ -80,20 +90,34 @@ namespace Brimero.Tests
             Phone("answer", "call=" + call);
             Phone("hangup", "call=" + call);
             WaitFor(() => PortalState()["calls"].Single(c => (string)c["CALL_ID"] == portalCall)["hidden"], h => h.Any(u => (string)u == "1"), "the portal's card hidden");
+
+            // The exchange rings the user's phone for the portal's call: that call's card is shown,
+            // and no call of its own is registered.
+            number = NewNumber();
+            string caller = NewNumber();
+            portalCall = (string)PortalRest("telephony.externalcall.register.json", "USER_ID=1&TYPE=1&CRM_CREATE=0&PHONE_NUMBER=" + number)["result"]["CALL_ID"];
+            ClickToCall("1", number, portalCall);
+            Ring("101", caller, "&to=" + number);
+            WaitFor(() => PortalState()["calls"].Single(c => (string)c["CALL_ID"] == portalCall)["shown"], s => s.Any(u => (string)u == "1"), "the portal's card shown");
+            Assert.DoesNotContain(PortalState()["calls"], c => (string)c["PHONE_NUMBER"] == caller);
         }
 
         [Fact]
         public void ClickToCallByAUserWithoutAnInnerNumberIsLoggedNotDialledAndFinished()
         {
-            int mark = Log().Length;
-            string number = NewNumber();
-            string portalCall = (string)PortalRest("telephony.externalcall.register.json", "USER_ID=3&TYPE=1&CRM_CREATE=0&PHONE_NUMBER=" + number, "token-vera")["result"]["CALL_ID"];
-            ClickToCall("3", number, portalCall, "token-vera");
-            WaitForLog(mark, "У пользователя не указан телефон");
-            Assert.DoesNotContain("9" + number, Dials());
-            JObject finished = Finished(portalCall);
-            Assert.Equal("VISTATUS503", (string)finished["status_code"]);
-            Assert.StartsWith("У пользователя не указан телефон", (string)finished["failed_reason"]);
+            // Vera's inner number is empty; Dina's record has no such field at all.
+            foreach (var user in new[] { new[] { "3", "token-vera" }, new[] { "5", "token-dina" } })
+            {
+                int mark = Log().Length;
+                string number = NewNumber();
+                string portalCall = (string)PortalRest("telephony.externalcall.register.json", "USER_ID=" + user[0] + "&TYPE=1&CRM_CREATE=0&PHONE_NUMBER=" + number, user[1])["result"]["CALL_ID"];
+                ClickToCall(user[0], number, portalCall, user[1]);
+                WaitForLog(mark, "У пользователя не указан телефон");
+                Assert.DoesNotContain("9" + number, Dials());
+                JObject finished = Finished(portalCall);
+                Assert.Equal("VISTATUS503", (string)finished["status_code"]);
+                Assert.StartsWith("У пользователя не указан телефон", (string)finished["failed_reason"]);
+            }
         }
 
         [Fact]
@@ -199,15 +223,20 @@ namespace Brimero.Tests
         [Fact]
         public void CallsMadeWhileThePortalIsDownAreQueuedAndReplayedOnce()
         {
-            string[] numbers = { "8" + NewNumber().Substring(1), "8" + NewNumber().Substring(1), NewNumber(), NewNumber(), NewNumber() };
+            string[] numbers = { "8" + NewNumber().Substring(1), "8" + NewNumber().Substring(1), NewNumber(), NewNumber(), NewNumber(), NewNumber() };
             string started = Ring("101", numbers[2], "&to=199");
             PortalCall(numbers[2]);
             int mark = Log().Length;
-            string pidFile = Path.Combine(Root, "run", "portal.pid");
-            Process.GetProcessById(int.Parse(File.ReadAllText(pidFile).Trim())).Kill();
+            PortalReachable(false);
             try
             {
-                WaitForLog(mark, "Disconnected from Bitrix24");
+                // Rung before the portal check sees the portal gone: the failed lookup takes the
+                // connector offline, and the call is queued when it is answered.
+                string early = Ring("101", numbers[5]);
+                Phone("answer", "call=" + early);
+                Phone("hangup", "call=" + early);
+                int earlyRows = WaitFor(Queued, t => t.LastOrDefault() == "3", "the early call queued").Length;
+                Assert.DoesNotContain("Не найден пользователь с телефоном 101", Log().Substring(mark));
                 string a = (string)Phone("dial", "line=102&to=9" + numbers[0])["callId"];
                 string b = (string)Phone("dial", "line=101&to=9" + numbers[1])["callId"];
                 Phone("answer", "call=" + b);
@@ -219,21 +248,24 @@ namespace Brimero.Tests
                 Phone("hangup", "call=" + a);
                 Phone("hangup", "call=" + started);
                 string[] queued = { "2", "2", "3", "1", "1", "3", "1", "3", "3", "3" };
-                WaitFor(() => Db("SELECT type FROM NotSendedCalls ORDER BY id").Select(r => r["type"]).ToArray(), t => t.Length == queued.Length, "the queued rows");
-                Assert.Equal(queued, Db("SELECT type FROM NotSendedCalls ORDER BY id").Select(r => r["type"]));
+                WaitFor(() => Queued().Skip(earlyRows).ToArray(), t => t.Length == queued.Length, "the queued rows");
+                Assert.Equal(queued, Queued().Skip(earlyRows));
                 mark = Log().Length;
             }
             finally
             {
-                Process.Start(new ProcessStartInfo("bash", "-c 'python3 stubs/portal.py >>run/portal.log 2>&1 & echo $! >run/portal.pid'") { WorkingDirectory = Root, UseShellExecute = false }).WaitForExit();
+                PortalReachable(true);
             }
 
-            foreach (string number in numbers.Take(2).Append(numbers[3]))
+            // All are finished: the call registered before the outage from its Finish row alone, and
+            // the two answered on line 101 each, though they share the line's number.
+            foreach (string number in numbers.Take(4).Append(numbers[5]))
                 Finished((string)PortalCall(number)["CALL_ID"]);
             WaitFor(() => Db("SELECT id FROM NotSendedCalls").Count, n => n == 0, "the queue emptied");
             WaitForLog(mark, "Пользователь с телефоном 105 не найден");
             Assert.Single(PortalState()["calls"], c => (string)c["PHONE_NUMBER"] == numbers[3]);
-            Assert.DoesNotContain(PortalState()["calls"], c => (string)c["PHONE_NUMBER"] == numbers[2] || (string)c["PHONE_NUMBER"] == numbers[4]);
+            Assert.Single(PortalState()["calls"], c => (string)c["PHONE_NUMBER"] == numbers[2]);
+            Assert.DoesNotContain(PortalState()["calls"], c => (string)c["PHONE_NUMBER"] == numbers[4]);
 
             string after = NewNumber();
             Phone("hangup", "call=" + Ring("101", after));

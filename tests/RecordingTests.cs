@@ -17,8 +17,8 @@ namespace Brimero.Tests
             JObject.Parse(PostText("/Home/SaveRecord", "ButtonType", button, "SQLRecordModel.SQLType", type, "SQLRecordModel.SQLDataSource", "127.0.0.1",
                 "SQLRecordModel.SQLDataBase", database, "SQLRecordModel.SQLUserName", "recorder", "SQLRecordModel.SQLPassword", password, "SQLRecordModel.FilePatch", Folder));
 
-        private static JObject SqlQuery(string button, string line = "") =>
-            JObject.Parse(PostText("/Home/SaveSQLQuery", "ButtonType", button, "SQLRecordModel.SQLQuery", Query, "CallId", "1", "ExternalLineName", line, "EndDateTime", "2026-12-31T00:00:00"));
+        private static JObject SqlQuery(string button, string line = "", string auth = AdminToken) =>
+            JObject.Parse(PostText("/Home/SaveSQLQuery", "AUTH_ID", auth, "ButtonType", button, "SQLRecordModel.SQLQuery", Query, "CallId", "1", "ExternalLineName", line, "EndDateTime", "2026-12-31T00:00:00"));
 
         private static void SaveRecordLines() =>
             Assert.Equal("True", PostText("/Home/SaveRecordLines", "RecordLineModel.index", "0", "RecordLineModel[0].DaldarenLineName", "101", "RecordLineModel[0].ExternalBDLineName", "rec-101",
@@ -108,6 +108,10 @@ namespace Brimero.Tests
                 Assert.Equal("rec-co01-0001.wav", (string)answer["FileName"]);
                 Assert.Contains("line_name = 'rec-co01' AND start_time <= '2026-12-31T00:00:00'", (string)answer["Query"]);
             }
+            // Only a portal administrator runs or saves a query.
+            foreach (string auth in new[] { "token-boris", "" })
+                foreach (string button in new[] { "CheckQuery", "SaveQuery" })
+                    Assert.False((bool)SqlQuery(button, "rec-co01", auth)["Result"]);
             Assert.True((bool)SqlQuery("SaveQuery")["Result"]);
             Assert.Equal(Query, Db("SELECT sqlQuery FROM record").Single()["sqlQuery"]);
             Assert.Contains(System.Net.WebUtility.HtmlEncode(Query), PostText("/Home/RefreshSQLQuery"));

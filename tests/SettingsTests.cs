@@ -14,16 +14,21 @@ namespace Brimero.Tests
         [Fact]
         public void InstallStoresTheTokensAndRedirectsToTheApplication()
         {
-            var response = Post("/Install", "AUTH_ID", "token-gleb", "AUTH_EXPIRES", "3600", "REFRESH_ID", "refresh-1");
+            var response = Post("/Install", "AUTH_ID", AdminToken, "AUTH_EXPIRES", "3600", "REFRESH_ID", "refresh-1");
             try
             {
                 Assert.Equal(302, (int)response.StatusCode);
                 Assert.Equal(App, response.Headers.Location.OriginalString);
                 var row = Db("SELECT * FROM accessTokenInfo").Single();
-                Assert.Equal("token-gleb", row["accessTokenInfo"]);
+                Assert.Equal(AdminToken, row["accessTokenInfo"]);
                 Assert.Equal("refresh-1", row["refreshTokenInfo"]);
                 long expires = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600 - 600;
                 Assert.InRange(long.Parse(row["accessTokenExpireDate"]), expires - 60, expires);
+
+                // Tokens that are not a portal administrator's are refused and leave the stored ones.
+                foreach (string token in new[] { "token-gleb", "made-up" })
+                    Assert.NotEqual(302, (int)Post("/Install", "AUTH_ID", token, "AUTH_EXPIRES", "3600", "REFRESH_ID", "refresh-" + token).StatusCode);
+                Assert.Equal("refresh-1", Db("SELECT refreshTokenInfo FROM accessTokenInfo").Single()["refreshTokenInfo"]);
             }
             finally
             {
@@ -51,6 +56,7 @@ namespace Brimero.Tests
             Assert.Contains("name=\"WebLineModel[1].Number\" value=\"102\"", page);
             Assert.Contains(">CO02</td>", page);
             Assert.Contains("<script src=\"/Scripts/settings.js\"></script>", page);
+            Assert.Contains("<body data-auth=\"" + AdminToken + "\">", page);
             SaveLeadFlags();
         }
 

@@ -114,7 +114,7 @@ namespace Brimero.Controllers
 
                 int Min = int.Parse(rule.Min);
 
-                if (phone.Length >= Min && phone.Substring(0, rule.Start.Length) == rule.Start)
+                if (phone.Length >= Min && phone.StartsWith(rule.Start, StringComparison.Ordinal))
                 {
                     phone = rule.Replace + phone.Remove(0, rule.Start.Length);
                     if (rule.ExternalLine)

@@ -319,6 +319,7 @@ namespace Brimero.Controllers
             catch (Exception e)
             {
                 Output.WriteLine("SaveNeedRecord" + "\n" + e.Message + "\n" + e.StackTrace);
+                return Json(new Answer { Result = false });
             }
             return Json("");
         }
@@ -502,6 +503,11 @@ namespace Brimero.Controllers
                     DurationRing = fc.AllKeys.Contains("DurationRing") ? fc["DurationRing"].Trim() : "",
                     DurationTalk = fc.AllKeys.Contains("DurationTalk") ? fc["DurationTalk"].Trim() : ""
                 };
+                // Only a portal administrator runs or saves a query; the settings page sends its
+                // AUTH_ID, and the portal is asked, as when the page opens.
+                string admin = Utils.GetStringFromUrl(Utils.GetStringUrl(settings.GetDomainBitrix24(), "user.admin.json", "auth=" + fc["AUTH_ID"]));
+                if (!JsonConvert.DeserializeObject<AdminResponseModel>(admin).result)
+                    throw new Exception("SaveSQLQuery: AUTH_ID is not a portal administrator's");
                 if (!fc.AllKeys.Contains("SQLRecordModel.SQLQuery") || !fc["SQLRecordModel.SQLQuery"].Any())
                     throw new Exception("SQLRecordModel.SQLQuery null");
                 string query = fc["SQLRecordModel.SQLQuery"];

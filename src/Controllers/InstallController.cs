@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Brimero.Models;
 using Brimero.Models.Backend;
 using System;
@@ -13,6 +14,12 @@ namespace Brimero.Controllers
         {
             Settings settings = Settings.GetInstance();
             DBController dbController = DBController.GetInstance(settings);
+
+            // Only a portal administrator's tokens are stored; the portal is asked, as for the
+            // settings page.
+            string admin = Utils.GetStringFromUrl(Utils.GetStringUrl(settings.GetDomainBitrix24(), "user.admin.json", "auth=" + installModel.AUTH_ID));
+            if (!JsonConvert.DeserializeObject<AdminResponseModel>(admin).result)
+                return new HttpStatusCodeResult(403);
 
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var tonkens = new Dictionary<string, string> {

@@ -62,8 +62,11 @@ namespace Brimero.Models.Backend
                 {
                     if (instance == null)
                     {
-                        instance = new Settings();
-                        instance.Init();
+                        // Published only after Init, so the outer check never hands out a half-set
+                        // object.
+                        Settings created = new Settings();
+                        created.Init();
+                        instance = created;
                     }
                 }
             }

@@ -162,7 +162,7 @@ namespace Brimero.Models.Backend
             UF_TWITTER = (string)jResult["UF_TWITTER"];//string	Твиттер
             UF_SKYPE = (string)jResult["UF_SKYPE"];//string	Скайп
             UF_DISTRICT = (string)jResult["UF_DISTRICT"];//string	Округ
-            UF_PHONE_INNER = (jResult["UF_PHONE_INNER"]).ToString() != "" ? (ulong)jResult["UF_PHONE_INNER"] : 0;//int	Внутренний номер телефона
+            UF_PHONE_INNER = !string.IsNullOrEmpty((string)jResult["UF_PHONE_INNER"]) ? (ulong)jResult["UF_PHONE_INNER"] : 0;//int	Внутренний номер телефона
         }
     }
 
