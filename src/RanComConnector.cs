@@ -147,10 +147,9 @@ namespace Brimero
             }
             catch (Exception ex)
             {
-                // A request that got no answer (an HttpRequestException with an inner exception; an
-                // error status has none) marks the portal as unreachable, so later calls are queued
-                // to the local database until FinishCall sets the flag back.
-                if (ex is HttpRequestException && ex.InnerException != null) Utils.IsConnected = false;  
+                // A request that got no answer marks the portal as unreachable, so later calls are
+                // queued to the local database until FinishCall sets the flag back.
+                if (Utils.GotNoAnswer(ex)) Utils.IsConnected = false;  
                 Output.WriteLine(ex.Message+":"+ex.StackTrace);
             }
         }
@@ -185,7 +184,7 @@ namespace Brimero
             }
             catch (Exception ex)
             {
-                if (ex is HttpRequestException && ex.InnerException != null) Utils.IsConnected = false;
+                if (Utils.GotNoAnswer(ex)) Utils.IsConnected = false;
                 Output.WriteLine(ex.Message+":"+ex.StackTrace);
             }
         }
@@ -247,7 +246,7 @@ namespace Brimero
             }
             catch (Exception ex)
             {
-                if (ex is HttpRequestException && ex.InnerException != null) Utils.IsConnected = false;
+                if (Utils.GotNoAnswer(ex)) Utils.IsConnected = false;
                 Output.WriteLine($"{DateTime.Now}: ${ex.Message}:" +
                                  ex.StackTrace);
             }
@@ -377,7 +376,7 @@ namespace Brimero
                 model.SetBitrixCallInformation(response, registerCallId);
                 return response;
             }
-            catch (HttpRequestException e) when (e.InnerException != null)
+            catch (HttpRequestException e) when (Utils.GotNoAnswer(e))
             {
                 Utils.IsConnected = false;
                 Output.WriteLine("HttpException RegisterCallToBitrix24: " + e.Message);
@@ -450,7 +449,7 @@ namespace Brimero
                 string strUrl = Utils.GetStringUrl(settings.GetDomainBitrix24(), "telephony.externalcall.show.json", "CALL_ID=" + CALL_ID + "&USER_ID=" + userToShowCard + "&auth=" + Utils.GetAccessTokenInfo(settings));
                 show = Utils.GetStringFromUrl(strUrl);
             }
-            catch (HttpRequestException e) when (e.InnerException != null)
+            catch (HttpRequestException e) when (Utils.GotNoAnswer(e))
             {
                 Utils.IsConnected = false;
                 Output.WriteLine("HttpException showCardInBitrix: " + e.Message);
@@ -790,7 +789,7 @@ namespace Brimero
 
                 return Utils.GetDataFromUrl(settings.GetDomainBitrix24(), "user.get.json", search);
 			}
-			catch (Exception ex) when (!(ex is HttpRequestException && ex.InnerException != null))
+			catch (Exception ex) when (!Utils.GotNoAnswer(ex))
 			{
 				throw new UserPhoneNotFoundInBitrix($"{phone}");
 			}

@@ -137,6 +137,25 @@ namespace Brimero
             }
         }
 
+        /// <summary>
+        /// True when a request got no answer, as when the portal can't be reached: HttpClient then
+        /// throws an HttpRequestException with the cause inside, while an answer with an error
+        /// status gives one without.
+        /// </summary>
+        public static bool GotNoAnswer(Exception ex)
+        {
+            return ex is HttpRequestException && ex.InnerException != null;
+        }
+
+        /// <summary>
+        /// Asks the portal whether the access token is a portal administrator's.
+        /// </summary>
+        public static bool IsPortalAdmin(Settings settings, string auth)
+        {
+            string result = GetStringFromUrl(GetStringUrl(settings.GetDomainBitrix24(), "user.admin.json", "auth=" + auth));
+            return JsonConvert.DeserializeObject<AdminResponseModel>(result).result;
+        }
+
         public static void DoPost(string url, Dictionary<string, string> values, string accessToken)
         {
             try

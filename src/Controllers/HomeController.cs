@@ -29,9 +29,7 @@ namespace Brimero.Controllers
                 NameValueCollection form = Request.Form;
                 if (form.AllKeys.Any() && form.AllKeys.Contains("AUTH_ID"))
                 {
-                    string result = Utils.GetStringFromUrl(Utils.GetStringUrl(settings.GetDomainBitrix24(), "user.admin.json", "auth=" + form["AUTH_ID"]));
-                    AdminResponseModel answerJSON = JsonConvert.DeserializeObject<AdminResponseModel>(result);
-                    if (answerJSON.result)
+                    if (Utils.IsPortalAdmin(settings, form["AUTH_ID"]))
                     {
                         UpdateAccessTokenInfo(form);
                         EventBind(form["AUTH_ID"]);
@@ -505,8 +503,7 @@ namespace Brimero.Controllers
                 };
                 // Only a portal administrator runs or saves a query; the settings page sends its
                 // AUTH_ID, and the portal is asked, as when the page opens.
-                string admin = Utils.GetStringFromUrl(Utils.GetStringUrl(settings.GetDomainBitrix24(), "user.admin.json", "auth=" + fc["AUTH_ID"]));
-                if (!JsonConvert.DeserializeObject<AdminResponseModel>(admin).result)
+                if (!Utils.IsPortalAdmin(settings, fc["AUTH_ID"]))
                     throw new Exception("SaveSQLQuery: AUTH_ID is not a portal administrator's");
                 if (!fc.AllKeys.Contains("SQLRecordModel.SQLQuery") || !fc["SQLRecordModel.SQLQuery"].Any())
                     throw new Exception("SQLRecordModel.SQLQuery null");

@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using Brimero.Models;
 using Brimero.Models.Backend;
 using System;
@@ -17,8 +16,7 @@ namespace Brimero.Controllers
 
             // Only a portal administrator's tokens are stored; the portal is asked, as for the
             // settings page.
-            string admin = Utils.GetStringFromUrl(Utils.GetStringUrl(settings.GetDomainBitrix24(), "user.admin.json", "auth=" + installModel.AUTH_ID));
-            if (!JsonConvert.DeserializeObject<AdminResponseModel>(admin).result)
+            if (!Utils.IsPortalAdmin(settings, installModel.AUTH_ID))
                 return new HttpStatusCodeResult(403);
 
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
