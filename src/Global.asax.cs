@@ -24,7 +24,7 @@ namespace Brimero
             try
             {
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-                Output.Rrr(string.Format("{0}: Brimero Init", DateTime.Now));
+                Output.WriteLineAlways(string.Format("{0}: Brimero Init", DateTime.Now));
                 AreaRegistration.RegisterAllAreas();
                 FilterConfig.RegisterGlobalFilters(GlobalFilters.Filters);
                 RouteConfig.RegisterRoutes(RouteTable.Routes);
@@ -71,7 +71,7 @@ namespace Brimero
 
         private void DaldarenComStop()
         {
-            Output.Rrr(string.Format("{0}: Brimero stop", DateTime.Now));
+            Output.WriteLineAlways(string.Format("{0}: Brimero stop", DateTime.Now));
             // Set before the pulse so the woken thread sees it and leaves the loop instead of
             // waiting again.
             stopping = true;
@@ -86,7 +86,7 @@ namespace Brimero
                 // on without it.
                 mainThread.Join(new TimeSpan(0, 1, 0));
             }
-            Output.Rrr(string.Format("{0}: Brimero Stop", DateTime.Now));
+            Output.WriteLineAlways(string.Format("{0}: Brimero Stop", DateTime.Now));
         }
 
         private void ThreadRanComConnector()

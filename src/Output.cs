@@ -71,7 +71,7 @@ namespace Brimero
 
         private void EnsureLogDirectoryExists()
         {
-            // The folder under the site folder, where WriteLine and Rrr write.
+            // The folder under the site folder, where WriteLine and WriteLineAlways write.
             string logDirPath = Path.Combine(Path.GetDirectoryName(HttpRuntime.AppDomainAppPath), LogDirPath);
             if (!Directory.Exists(logDirPath))
             {
@@ -89,7 +89,7 @@ namespace Brimero
         /// <summary>
         /// Writes the line as given, with no timestamp and whatever the _saveToLog flag is.
         /// </summary>
-        public static void Rrr(string str) //для записи в лог
+        public static void WriteLineAlways(string str) //для записи в лог
         {
             string projectPath = HttpRuntime.AppDomainAppPath; //тут лежит наш проект
             string binFolder = Path.GetDirectoryName(projectPath);// папка проекта без завершающего слеша
