@@ -6,6 +6,7 @@ using Brimero.Models;
 using Brimero.Models.Backend;
 using Brimero.Src;
 using Brimero.Src.ExternalDB;
+using Brimero.LinesControl;
 using static Brimero.RanComConnector;
 
 namespace Brimero {
@@ -522,22 +523,22 @@ namespace Brimero {
 
                 // 0 - zero, 1 - mssql, 2 - mysql, 3 postgreSQL
                 switch ( record.SQLType ) {
-                    case 1:
+                    case (int)ExternalDBType.MSSQL:
                     externalBD = new MSSQL( record );
                     externalBD.CheckConnection();
                     // SQLType is set only after CheckConnection returns, so Close only closes a
                     // connection that passed its check.
-                    SQLType = 1;
+                    SQLType = (int)ExternalDBType.MSSQL;
                     break;
-                    case 2:
+                    case (int)ExternalDBType.MySQL:
                     externalBD = new MySQL( record );
                     externalBD.CheckConnection();
-                    SQLType = 2;
+                    SQLType = (int)ExternalDBType.MySQL;
                     break;
-                    case 3:
+                    case (int)ExternalDBType.PostgreSQL:
                     externalBD = new PostgreSQL( record );
                     externalBD.CheckConnection();
-                    SQLType = 3;
+                    SQLType = (int)ExternalDBType.PostgreSQL;
                     break;
                 }
                 settings.SetRecordWork( true );

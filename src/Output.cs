@@ -93,7 +93,7 @@ namespace Brimero
         {
             string projectPath = HttpRuntime.AppDomainAppPath; //тут лежит наш проект
             string binFolder = Path.GetDirectoryName(projectPath);// папка проекта без завершающего слеша
-            string logFolder = string.Format("{0}\\logs\\{1:yyyy-MM-dd}.txt", binFolder, DateTime.Now); // полный путь к файлу лога
+            string logFolder = string.Format("{0}\\{1}\\{2:yyyy-MM-dd}.txt", binFolder, LogDirPath, DateTime.Now); // полный путь к файлу лога
             try
             {
                 // The same lock as WriteLine, so writes to the daily file take turns.

@@ -2,6 +2,7 @@ using Brimero.Models;
 using Brimero.Models.Backend;
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Web;
 using System.Web.Mvc;
 
@@ -17,7 +18,7 @@ namespace Brimero.Controllers
             // Only a portal administrator's tokens are stored; the portal is asked, as for the
             // settings page.
             if (!Utils.IsPortalAdmin(settings, installModel.AUTH_ID))
-                return new HttpStatusCodeResult(403);
+                return new HttpStatusCodeResult(HttpStatusCode.Forbidden);
 
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var tonkens = new Dictionary<string, string> {
