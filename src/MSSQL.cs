@@ -35,8 +35,7 @@ namespace Brimero.Src
 
         public void CheckConnection()
         {
-            string str = "select 1";
-            MSSQLCommand.CommandText = str;
+            MSSQLCommand.CommandText = "select 1";
             MSSQLCommand.ExecuteScalar();
             Output.WriteLine("MSSQL connection successful");
         }

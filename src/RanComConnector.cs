@@ -367,7 +367,7 @@ namespace Brimero
                     if (!string.IsNullOrEmpty(response.CRM_CREATED_LEAD) )
                     {
                         var crm_lead_update_url = Utils.GetStringUrl(settings.GetDomainBitrix24(), "crm.lead.update", new Dictionary<string, string> { { "auth", Utils.GetAccessTokenInfo(settings) }, { "id", response.CRM_ENTITY_ID }, { "fields[UF_CRM_DDI]", model.DDI + " (" + model.DDIName + ")" } });
-                        var crm_leads_update = Utils.GetStringFromUrl(crm_lead_update_url);
+                        Utils.GetStringFromUrl(crm_lead_update_url);
                     }
                 }
                 // The first registration for a number wins. Later calls read CALL_ID from this
@@ -713,7 +713,7 @@ namespace Brimero
                 if (dataToServer.Count > 0)
                 {
                     var resp = Utils.GetStringUrl(settings.GetDomainBitrix24(), "telephony.externalcall.hide.json", dataToServer);
-                    var hideResp = Utils.GetStringFromUrl(resp);
+                    Utils.GetStringFromUrl(resp);
                 }
 
                 ranComCtrl.DeleteNewCall(model);
@@ -732,7 +732,7 @@ namespace Brimero
                     dataToServer["USER_PHONE_INNER"] = incomingCallsFromBitrix[calledId].PHONE_NUMBER;
                     dataToServer["CALL_ID"] = incomingCallsFromBitrix[calledId].CALL_ID;
                     var resp = Utils.GetStringUrl(settings.GetDomainBitrix24(), "telephony.externalcall.hide.json", dataToServer);
-                    var hideResp = Utils.GetStringFromUrl(resp);
+                    Utils.GetStringFromUrl(resp);
                     incomingCallsFromBitrix.Remove(calledId);
                 }
                 // A finished call that went through proves the portal is reachable again. This
@@ -825,7 +825,7 @@ namespace Brimero
                     // Waits a second before each try, so a recording gets up to 10 chances over
                     // about 10 seconds to appear in the external database. The first try connects
                     // anew with the recording settings saved on the settings page.
-                    Thread.Sleep((int)TimeSpan.FromSeconds(1).TotalMilliseconds);
+                    Thread.Sleep(TimeSpan.FromSeconds(1));
                     if (countCheck == 0)
                     {
                         dbController.CheckConnection();

@@ -122,7 +122,7 @@ namespace Brimero
                 catch (Exception ex)
                 {
                     Output.WriteLine("Error connect to Rancom server: " + ex.Message + "\n" + ex.StackTrace);
-                    Thread.Sleep((int)TimeSpan.FromSeconds(5).TotalMilliseconds);
+                    Thread.Sleep(TimeSpan.FromSeconds(5));
                     tryCount++;
                 }
             } while (tryCount < 10 && !isSuccessConnect);
@@ -132,7 +132,7 @@ namespace Brimero
                 int countIterationsInHour = 0;
                 // Resets the counter so each inner round gets exactly two tries.
                 tryCount = 0;
-                Thread.Sleep((int)TimeSpan.FromMinutes(5).TotalMilliseconds);
+                Thread.Sleep(TimeSpan.FromMinutes(5));
                 do
                 {
                     do
@@ -146,13 +146,13 @@ namespace Brimero
                         catch (Exception ex)
                         {
                             Output.WriteLine("Error connect to Rancom server: " + ex.Message + "\n" + ex.StackTrace);
-                            Thread.Sleep((int)TimeSpan.FromSeconds(5).TotalMilliseconds);
+                            Thread.Sleep(TimeSpan.FromSeconds(5));
                             tryCount++;
                         }
                     } while (tryCount < 2 && !isSuccessConnect);
                     if (!isSuccessConnect)
                     {
-                        Thread.Sleep((int)TimeSpan.FromMinutes(5).TotalMilliseconds);
+                        Thread.Sleep(TimeSpan.FromMinutes(5));
                         countIterationsInHour++;
                         tryCount = 0;
                     }

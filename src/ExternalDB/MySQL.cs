@@ -30,8 +30,7 @@ namespace Brimero.Src.ExternalDB
 
         public void CheckConnection()
         {
-            string str = "select 1";
-            MySqlCommand.CommandText = str;
+            MySqlCommand.CommandText = "select 1";
             MySqlCommand.ExecuteScalar();
             Output.WriteLine("MySQL connection successful");
         }

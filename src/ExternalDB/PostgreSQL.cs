@@ -32,8 +32,7 @@ namespace Brimero.Src.ExternalDB
 
         public void CheckConnection()
         {
-            string str = "select 1";
-            PostgreSQLCommand.CommandText = str;
+            PostgreSQLCommand.CommandText = "select 1";
             PostgreSQLCommand.ExecuteScalar();
             Output.WriteLine("PostgreSQL connection successful");
         }
