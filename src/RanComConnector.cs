@@ -657,7 +657,7 @@ namespace Brimero
             {
             if (model.BitrixCallId == null) return;
 
-            var callIsInformationModel = new CallInformationModel
+            var callInformationModel = new CallInformationModel
             {
                 USER_ID = model.BitrixUserId,
                 CALL_ID = model.BitrixCallId.CALL_ID,
@@ -670,13 +670,13 @@ namespace Brimero
             if (ranComCtrl.CallIsConnected(model.CallId))
             {
                 ConnectedCall.SetEndDate(DateTime.Now);
-                callIsInformationModel.DURATION = ConnectedCall.GetDurationRing();
+                callInformationModel.DURATION = ConnectedCall.GetDurationRing();
             }
 
             // A JSON round trip turns the model's properties into request parameters.
             Dictionary<string, string> dataToServer =
                 Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(
-                    Newtonsoft.Json.JsonConvert.SerializeObject(callIsInformationModel)
+                    Newtonsoft.Json.JsonConvert.SerializeObject(callInformationModel)
                 );
             dataToServer.Add("auth", Utils.GetAccessTokenInfo(settings));
             // Finish is sent only when this is the last entry for the called number, so parallel

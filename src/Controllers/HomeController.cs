@@ -301,7 +301,7 @@ namespace Brimero.Controllers
         public ActionResult RefreshRecord()
         {
             GetDB();
-            return PartialView("RecordPartialView", GetWebModel()); ;
+            return PartialView("RecordPartialView", GetWebModel());
         }
 
         [HttpPost]
@@ -706,7 +706,7 @@ namespace Brimero.Controllers
             if (webModel.SQLRecordModel == null)
             {
                 webModel.SQLRecordModel = new SQLRecordModel();
-            };
+            }
             if (string.IsNullOrEmpty(webModel.SQLRecordModel.SQLQuery))
             {
                 webModel.SQLRecordModel.SQLQuery = "SELECT FileName FROM Records WHERE IDC in (SELECT IDC FROM Channels Where Name='{{ExternalLineName}}')\n" +

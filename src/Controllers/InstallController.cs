@@ -21,15 +21,15 @@ namespace Brimero.Controllers
                 return new HttpStatusCodeResult(HttpStatusCode.Forbidden);
 
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var tonkens = new Dictionary<string, string> {
+            var tokens = new Dictionary<string, string> {
                 {"accessTokenInfo", installModel.AUTH_ID},
                 { "accessTokenExpireDate", (now + installModel.AUTH_EXPIRES - TimeSpan.FromMinutes(10).TotalSeconds).ToString()},
                 {"refreshTokenInfo", installModel.REFRESH_ID },
                 {"refreshTokenExpireDate", (now + TimeSpan.FromDays(28).TotalSeconds - TimeSpan.FromMinutes(10).TotalSeconds).ToString()}
             };
 
-            dbController.SaveAccessTokenInfo(tonkens);
-            settings.SetAccessTokenInfo(tonkens);
+            dbController.SaveAccessTokenInfo(tokens);
+            settings.SetAccessTokenInfo(tokens);
 
             return Redirect(settings.GetAppURL());
         }
